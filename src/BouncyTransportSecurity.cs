@@ -89,6 +89,8 @@ internal sealed class SendFileTlsClient : DefaultTlsClient, TlsAuthentication
     internal string? PeerFingerprint { get; private set; }
     internal string? Sas { get; private set; }
 
+    internal SendFileTlsClient(BouncyTlsIdentity identity) : base(new BcTlsCrypto()) => this.identity = identity;
+
     /// <summary>
     /// Only TLS 1.3 is offered, restricted to two AEAD suites.
     /// </summary>
@@ -134,6 +136,8 @@ internal sealed class SendFileTlsServer : DefaultTlsServer
     private readonly BouncyTlsIdentity identity;
     internal string? PeerFingerprint { get; private set; }
     internal string? Sas { get; private set; }
+
+    internal SendFileTlsServer(BouncyTlsIdentity identity) : base(new BcTlsCrypto()) => this.identity = identity;
 
     protected override ProtocolVersion[] GetSupportedVersions() => new[] { ProtocolVersion.TLSv13 };
     protected override int[] GetSupportedCipherSuites() => TlsUtilities.GetSupportedCipherSuites(
