@@ -32,10 +32,9 @@ internal sealed class TransferCoordinator(AppSettings settings,Action<string> re
 
     public Task StartReceiverAsync()
     {
-        // A second start while running is ignored; StopReceiver resets the source so a later start
-        // works again.
-        if(receiverCancellation is not null)return Task.CompletedTask;
-        receiverCancellation=new CancellationTokenSource();
+        // A second start while running is ignored by WindowsProtocolHost; a start after StopReceiver
+        // or after the receiver stopped itself on a completed transfer starts it again.
+        receiverCancellation??=new CancellationTokenSource();
         return WindowsProtocolHost.Instance.StartReceivingAsync(settings,receiverCancellation.Token,receiveStatus,confirmPairing,confirmOffer);
     }
 

@@ -30,6 +30,25 @@ public sealed class TransferJobTests : TransferTest
     }
 
     [Fact]
+    public async Task ReceiveMoreAfterACompletedTransfer()
+    {
+        var receiver = NewPeer("Receiver");
+        var sender = NewPeer("Sender");
+        var first = Scratch.File(Scratch.Folder(), "first.txt", 100);
+        var second = Scratch.File(Scratch.Folder(), "second.txt", 200);
+        await receiver.Coordinator.StartReceiverAsync();
+        await sender.Coordinator.SendAsync([first]);
+        // The receiver stops itself on another task once it has answered the completion.
+        await Task.Delay(1000);
+
+        await receiver.Coordinator.StartReceiverAsync();
+        await sender.Coordinator.SendAsync([second]);
+
+        Assert.Equal(File.ReadAllBytes(second), File.ReadAllBytes(Path.Combine(receiver.Settings.ReceiveDirectory, "second.txt")));
+        Assert.Single(receiver.PairingCodes);
+    }
+
+    [Fact]
     public async Task StopReceiving()
     {
         var receiver = NewPeer("Receiver");
