@@ -286,7 +286,7 @@ internal sealed class WindowsProtocolHost
                 DebugLog.Error("incoming TLS",e);
                 // If a resumable transfer was persisted, the user sees a pause message instead of
                 // the raw error.
-                status(ReceiverTransferStore.HasRecoverableTransfer()?"Пауза\nСоединение потеряно. Можно продолжить передачу":e.Message);
+                status(ReceiverTransferStore.HasRecoverableTransfer()?AppLocalization.T("paused")+"\n"+AppLocalization.T("connectionLost"):e.Message);
             }
         }
     }

@@ -42,7 +42,7 @@ internal sealed class ReceiverTransferStore
                 // Offsets of skipped files are included as stored. Skip resets them to 0, but hash
                 // failures keep the full size.
                 if (file.TryGetProperty("Offset", out var offset) && offset.TryGetInt64(out var fileOffset)) completedBytes += fileOffset;
-                if (file.TryGetProperty("Manifest", out var manifest) && manifest.TryGetProperty("Size", out var size)
+                if (file.TryGetProperty("Manifest", out var manifest) && manifest.TryGetProperty("size", out var size)
                     && long.TryParse(size.GetString(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var fileSize))
                     declaredBytes += fileSize;
                 // Only the first "uploading" file is taken as current.
