@@ -102,7 +102,7 @@ internal sealed class ReceiverTransferStore
                 {
                     if (!long.TryParse(file.Size, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var size) || size < 0 || !IsDigest(file.Sha256)) throw new ReceiverException(400, "Bad Request");
                     var relative = DecodePath(file.Path);
-                    // Comparison ignores case, so "A.txt" and "a.txt" in one offer become "a.txt"
+                    // Comparison ignores case, so "A.txt" and "a.txt" in one offer become "A.txt"
                     // and "a (2).txt".
                     if (!seen.Add(relative)) relative = MakeUniqueRelative(relative, seen);
                     // checked arithmetic makes an overflowing size total throw. The catch below

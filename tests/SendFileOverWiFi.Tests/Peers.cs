@@ -46,7 +46,8 @@ internal sealed class Peer
 internal static class Scratch
 {
     internal static readonly string Root = Path.Combine(Path.GetTempPath(), "sendfile-tests-" + Guid.NewGuid().ToString("N"));
-    internal static string StagingRoot => Path.Combine(Root, "data", "SendFile over WiFi", "staging");
+    internal static string DataFolder => Path.Combine(Root, "data", "SendFile over WiFi");
+    internal static string StagingRoot => Path.Combine(DataFolder, "staging");
 
     [ModuleInitializer]
     internal static void UseOwnDataFolder()
