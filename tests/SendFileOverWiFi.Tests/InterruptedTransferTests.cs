@@ -87,6 +87,6 @@ public sealed class InterruptedTransferTests : TransferTest
         await receiver.Coordinator.StartReceiverAsync();
         await Assert.ThrowsAsync<IOException>(() => sender.Coordinator.SendAsync([large, note]));
 
-        await TransferJobTests.Until(() => receiver.Statuses.Any(status => status.StartsWith("Paused\n")));
+        await Until(() => receiver.Statuses.Any(status => status.StartsWith("Paused\n")));
     }
 }

@@ -88,6 +88,12 @@ public abstract class TransferTest : IDisposable
         return peer;
     }
 
+    protected static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
     public void Dispose()
     {
         foreach (var peer in peers) peer.Coordinator.StopReceiver();

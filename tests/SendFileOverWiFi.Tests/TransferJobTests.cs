@@ -61,10 +61,4 @@ public sealed class TransferJobTests : TransferTest
         var error = await Assert.ThrowsAsync<ProtocolException>(() => sender.Coordinator.SendAsync([file]));
         Assert.Equal("Recipient not found", error.Message);
     }
-
-    internal static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
 }
