@@ -377,6 +377,7 @@ internal sealed class WindowsProtocolHost
             }
             catch(OffsetMismatchException e){response=HttpResponse.Empty(409,"Offset Mismatch",new(){["X-Receive-File-Next-Offset"]=e.Next.ToString()});}
             catch(ReceiverException e){response=HttpResponse.Empty(e.Status,e.Reason);}
+            catch(JsonException){response=HttpResponse.Empty(400,"Bad Request");}
             await connection.WriteResponseAsync(response,cancellationToken);
             // Only a completion response ends the session. The receiver then shuts itself down, so
             // each start serves a single transfer.

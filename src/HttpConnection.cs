@@ -8,6 +8,7 @@ internal sealed class HttpConnection
 {
     static readonly UTF8Encoding HeaderEncoding = new(false, true);
     const int MaximumHeaderBytes = 64 * 1024;
+    const int MaximumBodyBytes = 64 * 1024 * 1024;
     readonly Stream stream;
     readonly List<byte> buffered = [];
     public HttpConnection(Stream stream) => this.stream = stream;
@@ -110,7 +111,7 @@ internal sealed class HttpConnection
 
     static int ContentLength(IReadOnlyDictionary<string, string> headers)
     {
-        if (!headers.TryGetValue("Content-Length", out string? text) || !int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int length) || length < 0)
+        if (!headers.TryGetValue("Content-Length", out string? text) || !int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int length) || length < 0 || length > MaximumBodyBytes)
             throw new ProtocolException("Content-Length отсутствует или некорректен");
         return length;
     }

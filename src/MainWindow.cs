@@ -92,6 +92,8 @@ public sealed partial class MainWindow : Window
         try
         {
             await transfer.StartReceiverAsync();
+            // Clear stays hidden while the receiver runs, so a transfer being resumed is not discarded.
+            ClearReceiveButton.Visibility = Visibility.Collapsed;
             SetReceiver(true, resumable
                 ? PausedStatus(pausedInfo!) + "\n" + AppLocalization.T("wifiAvailable")
                 : AppLocalization.T("wifiAvailable") + "\n" + AppLocalization.T("waitingSender"));
@@ -256,7 +258,8 @@ public sealed partial class MainWindow : Window
         if (await dialog.ShowAsync() == ContentDialogResult.Primary)
         {
             settings.DisplayName = name.Text.Trim();
-            settings.ReceiveDirectory = receiveDir.Text.Trim();
+            // An emptied folder field keeps the current download folder.
+            if (!string.IsNullOrWhiteSpace(receiveDir.Text)) settings.ReceiveDirectory = receiveDir.Text.Trim();
             settings.Theme = theme.SelectedIndex switch { 1 => "dark", 2 => "light", _ => "system" };
             // If nothing is selected, the language is saved as an empty string.
             settings.Language = language.SelectedValue?.ToString() ?? "";
@@ -441,8 +444,8 @@ public sealed partial class MainWindow : Window
         var completion = new TaskCompletionSource<DiscoveredRecipient?>();
         // The coordinator can call this from a background thread, so the dialog is built on the UI
         // thread. The task completes from there with the chosen recipient, or null on cancel or no
-        // selection.
-        DispatcherQueue.TryEnqueue(async () =>
+        // selection. As in PromptAsync, a dispatcher that refuses the work faults the task.
+        if (!DispatcherQueue.TryEnqueue(async () =>
         {
             var list = new ListView { SelectionMode = ListViewSelectionMode.Single, ItemsSource = recipients.Select(item => item.Name).ToList(), MinWidth = 260 };
             var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Title = AppLocalization.T("foundDevices"), Content = list, PrimaryButtonText = AppLocalization.T("choose"), CloseButtonText = AppLocalization.T("cancel"), IsPrimaryButtonEnabled = false, RequestedTheme = DialogTheme() };
@@ -451,7 +454,8 @@ public sealed partial class MainWindow : Window
             // enabled with a selection, but the selection may be cleared before the dialog closes.
             try { completion.TrySetResult(await dialog.ShowAsync() == ContentDialogResult.Primary && list.SelectedIndex >= 0 ? recipients[list.SelectedIndex] : null); }
             catch (Exception error) { completion.TrySetException(error); }
-        });
+        }))
+            completion.TrySetException(new InvalidOperationException("Окно выбора получателя недоступно"));
         return completion.Task;
     }
 

@@ -44,7 +44,11 @@ internal sealed class ReceiverTransferStore
                 if (file.TryGetProperty("Offset", out var offset) && offset.TryGetInt64(out var fileOffset)) completedBytes += fileOffset;
                 if (file.TryGetProperty("Manifest", out var manifest) && manifest.TryGetProperty("size", out var size)
                     && long.TryParse(size.GetString(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var fileSize))
+                {
                     declaredBytes += fileSize;
+                    // Already-present files count at their full size, as in Progress.
+                    if (file.TryGetProperty("State", out var present) && present.GetString() == "already-present") completedBytes += fileSize;
+                }
                 // Only the first "uploading" file is taken as current.
                 if (currentNumber == total && file.TryGetProperty("State", out var state) && state.GetString() == "uploading")
                     currentNumber = fileNumber;
@@ -94,6 +98,7 @@ internal sealed class ReceiverTransferStore
             var destinationRoot = settings.ReceiveDirectory;
             long total = 0, reservation = 0;
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var items = new List<Item>();
             try
             {
@@ -109,8 +114,8 @@ internal sealed class ReceiverTransferStore
                     // then removes the staging folder.
                     total = checked(total + size);
                     // Checked after the duplicate renaming, so the destination path is based on
-                    // the final relative name.
-                    var destination = UniqueDestination(destinationRoot, relative, file.Sha256);
+                    // the final relative name, and never one that an earlier file of this offer took.
+                    var destination = UniqueDestination(destinationRoot, relative, file.Sha256, taken);
                     var staging = Path.Combine(stagingRoot, relative.Replace('/', Path.DirectorySeparatorChar));
                     var item = new Item(file with { Path = relative }, destination, staging);
                     // A file already on disk with the same hash is neither reserved nor staged,
@@ -139,7 +144,8 @@ internal sealed class ReceiverTransferStore
             catch
             {
                 // On any failure, the partly created staging folder is removed and the error is
-                // rethrown. active stays null, so a new offer can still be made.
+                // rethrown. active is reset to null, so a new offer can still be made.
+                active = null;
                 try { if (Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, true); } catch { }
                 throw;
             }
@@ -401,7 +407,7 @@ internal sealed class ReceiverTransferStore
     /// as plain strings.
     /// </summary>
     private static bool IsDigest(string digest) => digest.Length == 64 && digest.All(Uri.IsHexDigit) && digest.All(c => !char.IsUpper(c));
-    private static string DisplayPath(Item item) => string.Join('/', item.Manifest.Path.Split('/').Select(Uri.UnescapeDataString));
+    private static string DisplayPath(Item item) => item.Manifest.Path;
 
     private static void EnsureReservation(string destinationRoot, string stagingRoot, long reservation)
     {
@@ -421,7 +427,7 @@ internal sealed class ReceiverTransferStore
         var parts = encoded.Split('/').Select(Uri.UnescapeDataString).ToArray();
         // Each segment is checked after unescaping, so an encoded "%2F", "." or ".." cannot slip
         // through as a segment.
-        if (parts.Any(part => string.IsNullOrWhiteSpace(part) || part == "." || part == ".." || part.Contains('/') || part.Contains('\\'))) throw new ReceiverException(400, "Bad Request");
+        if (parts.Any(part => string.IsNullOrWhiteSpace(part) || part == "." || part == ".." || part.Contains('/') || part.Contains('\\') || Path.IsPathRooted(part))) throw new ReceiverException(400, "Bad Request");
         return string.Join('/', parts);
     }
 
@@ -439,19 +445,19 @@ internal sealed class ReceiverTransferStore
         }
     }
 
-    private static string UniqueDestination(string root, string relative, string digest)
+    private static string UniqueDestination(string root, string relative, string digest, HashSet<string> taken)
     {
         var candidate = Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
         // An existing file with the same hash keeps its name. Otherwise the name gets " (2)", "
-        // (3)" and so on until a free name is found.
-        if (!File.Exists(candidate) || FileHash(candidate) == digest) return candidate;
+        // (3)" and so on until a name is found that is free on disk and in taken.
+        if ((!File.Exists(candidate) || FileHash(candidate) == digest) && taken.Add(candidate)) return candidate;
         var folder = Path.GetDirectoryName(candidate)!;
         var extension = Path.GetExtension(candidate);
         var filename = Path.GetFileNameWithoutExtension(candidate);
         for (var index = 2; ; index++)
         {
             var path = Path.Combine(folder, $"{filename} ({index}){extension}");
-            if (!File.Exists(path)) return path;
+            if (!File.Exists(path) && taken.Add(path)) return path;
         }
     }
 

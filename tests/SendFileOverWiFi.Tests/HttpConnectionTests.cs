@@ -29,6 +29,7 @@ public sealed class HttpConnectionTests
     {
         await Assert.ThrowsAsync<ProtocolException>(() => Read("GET / HTTP/1.1\r\nHost: x\r\n\r\n"));
         await Assert.ThrowsAsync<ProtocolException>(() => Read("GET / HTTP/1.1\r\nX-Long: " + new string('a', 70 * 1024)));
+        await Assert.ThrowsAsync<ProtocolException>(() => Read("POST / HTTP/1.1\r\nContent-Length: 2147483647\r\n\r\n"));
     }
 
     private static Task<HttpMessage> Read(string text) => new HttpConnection(new MemoryStream(Encoding.UTF8.GetBytes(text))).ReadRequestAsync(default);

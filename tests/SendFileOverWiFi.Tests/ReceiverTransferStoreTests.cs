@@ -31,20 +31,32 @@ public sealed class ReceiverTransferStoreTests : TransferTest
     [Fact]
     public void FilesAlreadyInTheFolder()
     {
-        byte[] same = [1, 2, 3], old = [4], incoming = [5, 6];
+        byte[] same = [1, 2, 3], old = [4], incoming = [5, 6], third = [7];
         File.WriteAllBytes(Path.Combine(settings.ReceiveDirectory, "same.txt"), same);
         File.WriteAllBytes(Path.Combine(settings.ReceiveDirectory, "other.txt"), old);
         settings.PreserveDates = true;
 
-        var offer = Offer(Entry("same.txt", same), Entry("other.txt", incoming, "2020-01-02T03:04:05Z"));
-        Assert.Equal(["already-present", "uploading"], store.AcceptOffer(offer.Id).Files.Select(file => file.State));
+        var offer = Offer(Entry("same.txt", same), Entry("other.txt", incoming, "2020-01-02T03:04:05Z"), Entry("other (2).txt", third));
+        Assert.Equal(["already-present", "uploading", "uploading"], store.AcceptOffer(offer.Id).Files.Select(file => file.State));
         store.AppendChunk(offer.Id, 1, 0, incoming);
+        store.AppendChunk(offer.Id, 2, 0, third);
 
-        Assert.Equal(2, store.Complete(offer.Id).ReceivedFileCount);
+        Assert.Equal(3, store.Complete(offer.Id).ReceivedFileCount);
         Assert.Equal(old, File.ReadAllBytes(Path.Combine(settings.ReceiveDirectory, "other.txt")));
         var renamed = Path.Combine(settings.ReceiveDirectory, "other (2).txt");
         Assert.Equal(incoming, File.ReadAllBytes(renamed));
         Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), File.GetLastWriteTimeUtc(renamed));
+        Assert.Equal(third, File.ReadAllBytes(Path.Combine(settings.ReceiveDirectory, "other (2) (2).txt")));
+    }
+
+    [Fact]
+    public void AnOfferWhoseStateCannotBeSavedLeavesRoomForTheNext()
+    {
+        var blocker = Directory.CreateDirectory(Path.Combine(Scratch.StagingRoot, "active-transfer.json.tmp"));
+        Assert.ThrowsAny<Exception>(() => Offer(Entry("a.txt", [1])));
+        blocker.Delete();
+
+        Assert.Equal(1, Offer(Entry("a.txt", [1])).FileCount);
     }
 
     [Fact]
