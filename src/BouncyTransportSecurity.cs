@@ -26,7 +26,7 @@ internal sealed class BouncyTlsIdentity
         using MemoryStream stream = new(container);
         // The container password is fixed, so the container must have been written with the same
         // password.
-        store.Load(stream, "sendfile-over-wifi-local-v1".ToCharArray());
+        store.Load(stream, DeviceIdentity.Password.ToCharArray());
         string? alias = null;
         // The first alias holding a private key is used; any other entries are ignored.
         foreach (string candidate in store.Aliases)
