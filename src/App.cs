@@ -141,9 +141,8 @@ internal sealed class WindowsProtocolHost
         // Only IPv4 is used, matching addresses from discovery.
         using var client=new System.Net.Sockets.TcpClient(System.Net.Sockets.AddressFamily.InterNetwork);
         await client.ConnectAsync(recipient.Address,recipient.Port);
-        var identity=new BouncyTlsIdentity(DeviceIdentity.LoadOrCreate());
         var tls=new Org.BouncyCastle.Tls.TlsClientProtocol(client.GetStream());
-        var peer=new SendFileTlsClient(identity);
+        var peer=new SendFileTlsClient(new BouncyTlsIdentity(DeviceIdentity.LoadOrCreate()));
         tls.Connect(peer);
         if(string.IsNullOrEmpty(peer.Sas))throw new InvalidOperationException("Не удалось получить код сопряжения TLS");
         // Trust here only changes the status text; the sender never shows its own confirmation
@@ -181,8 +180,7 @@ internal sealed class WindowsProtocolHost
         if(!string.Equals(peer.PeerFingerprint,pending.ReceiverFingerprint,StringComparison.Ordinal))throw new InvalidOperationException("Не удалось подтвердить доверенное устройство");
         status("Докачка");
         var http=new HttpConnection(tls.Stream);
-        var client2=new OutgoingTransferClient(settings,recipient,status);
-        await client2.ResumeAsync(http,pending,CancellationToken.None);
+        await new OutgoingTransferClient(settings,recipient,status).ResumeAsync(http,pending,CancellationToken.None);
         tls.Close();
     }
 

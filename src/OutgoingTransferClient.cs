@@ -29,7 +29,7 @@ internal sealed class OutgoingTransferClient(AppSettings settings, DiscoveredRec
         settings.Save();
         // A fresh offer starts every file at offset 0, keeping only the per-file state the
         // receiver returned on acceptance.
-        await UploadAndCompleteAsync(connection, transferId, files.Cast<Source?>().ToList(), acceptance.Files.Select(file => new TransferStateFile(file.Index, "0", "0", file.State)).ToList(), cancellationToken);
+        await UploadAndCompleteAsync(connection, transferId, files, acceptance.Files.Select(file => new TransferStateFile(file.Index, "0", "0", file.State)).ToList(), cancellationToken);
     }
 
     internal async Task ResumeAsync(HttpConnection connection, PendingOutgoingTransfer pending, CancellationToken cancellationToken)
