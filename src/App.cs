@@ -1,10 +1,7 @@
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using System.Collections.Concurrent;
 
 namespace SendFileOverWiFi;
 
@@ -87,7 +84,7 @@ internal sealed class WindowsProtocolHost
 {
     internal static WindowsProtocolHost Instance { get; } = new();
     private readonly object gate = new();
-    private System.Net.Sockets.TcpListener? listener;
+    private TcpListener? listener;
     private DnsSdDiscovery? discovery;
     private CancellationTokenSource? cancellation;
     private BouncyTlsIdentity? identity;
@@ -110,7 +107,7 @@ internal sealed class WindowsProtocolHost
             identity=new BouncyTlsIdentity(DeviceIdentity.LoadOrCreate());
             // Port 0 lets the OS choose a free port. The advertisement below reads the actual port
             // back from LocalEndpoint, so the listener must be started first.
-            store=new ReceiverTransferStore(settings);listener=new System.Net.Sockets.TcpListener(IPAddress.Any,0);listener.Start();
+            store=new ReceiverTransferStore(settings);listener=new TcpListener(IPAddress.Any,0);listener.Start();
             var sessionToken=NewToken();
             // The session token is published with the advertisement. Every HTTP request must echo
             // it in X-Receive-File-Token, or ServeAsync answers 401 and drops the connection.
@@ -139,7 +136,7 @@ internal sealed class WindowsProtocolHost
         var recipient=await chooseRecipient(candidates)??throw new OperationCanceledException("Поиск получателя отменён");
         status("Подключение к "+recipient.Name);
         // Only IPv4 is used, matching addresses from discovery.
-        using var client=new System.Net.Sockets.TcpClient(System.Net.Sockets.AddressFamily.InterNetwork);
+        using var client=new TcpClient(AddressFamily.InterNetwork);
         await client.ConnectAsync(recipient.Address,recipient.Port);
         var tls=new Org.BouncyCastle.Tls.TlsClientProtocol(client.GetStream());
         var peer=new SendFileTlsClient(new BouncyTlsIdentity(DeviceIdentity.LoadOrCreate()));
@@ -170,7 +167,7 @@ internal sealed class WindowsProtocolHost
         var candidates=await finder.BrowseAsync(CancellationToken.None);
         if(candidates.Count==0)throw new ProtocolException(AppLocalization.T("recipientNotFound"));
         var recipient=await chooseRecipient(candidates)??throw new OperationCanceledException("Поиск получателя отменён");
-        using var client=new System.Net.Sockets.TcpClient(System.Net.Sockets.AddressFamily.InterNetwork);
+        using var client=new TcpClient(AddressFamily.InterNetwork);
         await client.ConnectAsync(recipient.Address,recipient.Port);
         var tls=new Org.BouncyCastle.Tls.TlsClientProtocol(client.GetStream());
         var peer=new SendFileTlsClient(new BouncyTlsIdentity(DeviceIdentity.LoadOrCreate()));
@@ -197,7 +194,7 @@ internal sealed class WindowsProtocolHost
             DiscoveredRecipient? recipient=candidates.Count==1?candidates[0]:await chooseRecipient(candidates);
             if(recipient is not null)
             {
-                using var client=new System.Net.Sockets.TcpClient(System.Net.Sockets.AddressFamily.InterNetwork);
+                using var client=new TcpClient(AddressFamily.InterNetwork);
                 await client.ConnectAsync(recipient.Address,recipient.Port);
                 var tls=new Org.BouncyCastle.Tls.TlsClientProtocol(client.GetStream());
                 var peer=new SendFileTlsClient(new BouncyTlsIdentity(DeviceIdentity.LoadOrCreate()));
@@ -236,7 +233,7 @@ internal sealed class WindowsProtocolHost
         return ReceiverTransferStore.GetRecoverableTransfer();
     }
 
-    private async Task AcceptLoopAsync(System.Net.Sockets.TcpListener activeListener,CancellationToken token,string sessionToken,AppSettings settings,Action<string> status,Func<string,Task<bool>> confirmPairing,Func<string,Task<bool>> confirmOffer)
+    private async Task AcceptLoopAsync(TcpListener activeListener,CancellationToken token,string sessionToken,AppSettings settings,Action<string> status,Func<string,Task<bool>> confirmPairing,Func<string,Task<bool>> confirmOffer)
     {
         try
         {
@@ -248,10 +245,10 @@ internal sealed class WindowsProtocolHost
                 _=HandleConnectionAsync(client,token,sessionToken,settings,status,confirmPairing,confirmOffer);
             }
         }
-        catch(OperationCanceledException){}catch(System.Net.Sockets.SocketException e)when(!token.IsCancellationRequested){status(e.Message);}
+        catch(OperationCanceledException){}catch(SocketException e)when(!token.IsCancellationRequested){status(e.Message);}
     }
 
-    private async Task HandleConnectionAsync(System.Net.Sockets.TcpClient client,CancellationToken token,string sessionToken,AppSettings settings,Action<string> status,Func<string,Task<bool>> confirmPairing,Func<string,Task<bool>> confirmOffer)
+    private async Task HandleConnectionAsync(TcpClient client,CancellationToken token,string sessionToken,AppSettings settings,Action<string> status,Func<string,Task<bool>> confirmPairing,Func<string,Task<bool>> confirmOffer)
     {
         using(client)
         {
